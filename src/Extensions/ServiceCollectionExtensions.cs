@@ -11,6 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using Microsoft.Graph;
+using GraphClientFactory = CalriRel.Services.Microsoft365.GraphClientFactory;
 using Smtp = CalriRel.Services.Smtp;
 
 namespace CalriRel.Extensions;

@@ -49,3 +49,8 @@ public interface IEmailReader : IEmailEndpoint
     /// <summary>Permanently deletes a message where the provider supports individual deletion.</summary>
     Task DeletePermanentlyAsync(string messageId, CancellationToken ct = default);
 }
+
+/// <summary>Defines the sender and the reader of one provider as a single service.</summary>
+public interface IEmailService : IEmailSender, IEmailReader
+{
+}

@@ -15,6 +15,12 @@ public class EmailSummary
     /// </summary>
     public string? ThreadId { get; set; }
 
+    /// <summary>Proveedor del que procede el mensaje.</summary>
+    public EmailProvider Provider { get; set; }
+
+    /// <summary>Si es un borrador.</summary>
+    public bool IsDraft { get; set; }
+
     /// <summary>Identificador de la carpeta en que está el mensaje.</summary>
     public string? FolderId { get; set; }
 
@@ -28,10 +34,10 @@ public class EmailSummary
     public EmailAddress? From { get; set; }
 
     /// <summary>Destinatarios directos.</summary>
-    public IList<EmailAddress> To { get; } = [];
+    public IList<EmailAddress> To { get; init; } = [];
 
     /// <summary>Destinatarios en copia.</summary>
-    public IList<EmailAddress> Cc { get; } = [];
+    public IList<EmailAddress> Cc { get; init; } = [];
 
     /// <summary>Asunto, tal como llegó. Puede estar vacío.</summary>
     public string Subject { get; set; } = string.Empty;

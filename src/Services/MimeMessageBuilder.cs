@@ -221,7 +221,7 @@ namespace CalriRel.Services
             }
         }
 
-        private static void Validate(EmailMessage message, CalriRelOptions options)
+        internal static void Validate(EmailMessage message, CalriRelOptions options)
         {
             EmailAddress? from = message.From ?? options.DefaultFrom;
             if (from is null || !from.HasValue())

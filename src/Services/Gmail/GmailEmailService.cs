@@ -181,7 +181,7 @@ public sealed partial class GmailEmailService : IEmailService
     public async Task<EmailMessageDetail?> GetMessageAsync(string messageId, CancellationToken ct = default)
     {
         var mime = await GetMimeAsync(messageId, ct).ConfigureAwait(false);
-        return mime is null ? null : await MimeMessageMapper.ToDetailAsync(mime, ct: ct).ConfigureAwait(false);
+        return mime is null ? null : MimeMessageMapper.ToDetail(mime, messageId);
     }
 
     /// <inheritdoc />
@@ -312,17 +312,17 @@ public sealed partial class GmailEmailService : IEmailService
         var headers = message.Payload?.Headers ?? [];
         var sender = ParseFirst(GetHeader(headers, "From"));
         var recipients = new List<EmailAddress>();
-        // Only the To header fills Recipients, so Cc addresses do not appear in the summary.
+        // Only the To header fills To, so Cc addresses do not appear in the summary.
         if (GetHeader(headers, "To") is { } to) AddAll(recipients, to);
         return new EmailSummary
         {
             Id = message.Id,
             Provider = EmailProvider.Gmail,
             From = sender ?? new EmailAddress(string.Empty),
-            Recipients = recipients,
+            To = recipients,
             Subject = GetHeader(headers, "Subject") ?? string.Empty,
-            ReceivedAt = ParseDate(message, GetHeader(headers, "Date")),
-            InternetMessageId = GetHeader(headers, "Message-Id"),
+            Date = ParseDate(message, GetHeader(headers, "Date")),
+            MessageId = GetHeader(headers, "Message-Id"),
             IsRead = !labels.Contains(UnreadLabel),
             IsDraft = labels.Contains("DRAFT")
         };
@@ -371,7 +371,7 @@ public sealed partial class GmailEmailService : IEmailService
             case System.Net.HttpStatusCode.NotFound:
                 // The mapper has no message ID, so every 404 is reported with this fixed
                 // placeholder regardless of the operation.
-                return new EmailMessageNotFoundException(id: "desconocido", EmailProvider.Gmail, exception);
+                return new EmailMessageNotFoundException(messageId: "desconocido", EmailProvider.Gmail, exception);
             case System.Net.HttpStatusCode.Unauthorized:
             case System.Net.HttpStatusCode.Forbidden:
                 // Un 403 "delegation denied" es de permisos: hay que revisar la delegación en todo el dominio.

@@ -31,14 +31,14 @@ internal static class MailKitErrorMapper
             SmtpCommandException ex => new EmailTransportException(
                 $"El servidor SMTP rechazó la operación '{operation}': {ex.Message}",
                 provider, operation,
-                operationCode: ex.ErrorCode.ToString(),
-                httpStatusCode: ToHttpStatusCode(ex.StatusCode),
+                errorCode: ex.ErrorCode.ToString(),
+                statusCode: ToHttpStatusCode(ex.StatusCode),
                 innerException: ex)
             { IsTransient = IsTransientSmtpStatus(ex.StatusCode) },
 
             ImapCommandException ex => new EmailTransportException(
                 $"El servidor IMAP rechazó la operación '{operation}': {ex.Message}",
-                provider, operation, operationCode: ex.Response.ToString(), innerException: ex),
+                provider, operation, errorCode: ex.Response.ToString(), innerException: ex),
 
             Pop3CommandException ex => new EmailTransportException(
                 $"El servidor POP3 rechazó la operación '{operation}': {ex.Message}",
@@ -56,7 +56,7 @@ internal static class MailKitErrorMapper
 
             System.Net.Sockets.SocketException ex => new EmailTransportException(
                 $"No se pudo conectar con el servidor para '{operation}': {ex.SocketErrorCode}.",
-                provider, operation, operationCode: ex.SocketErrorCode.ToString(), innerException: ex)
+                provider, operation, errorCode: ex.SocketErrorCode.ToString(), innerException: ex)
             { IsTransient = true },
 
             IOException ex => new EmailTransportException(

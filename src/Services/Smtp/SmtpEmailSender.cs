@@ -53,7 +53,7 @@ public sealed partial class SmtpEmailSender : IEmailSender, IEmailEndpoint
 
         // Validation and building run before the test-mode branch, so test mode still rejects
         // invalid messages and returns a real MessageId.
-        MimeMessageBuilder.Validate(message);
+        MimeMessageBuilder.Validate(message, _options);
         var mime = await MimeMessageBuilder.BuildAsync(message, _options, ct).ConfigureAwait(false);
 
         // This count is used only for logging. For example, 2 To, 1 Cc and 3 Bcc give 6. An
