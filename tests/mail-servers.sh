@@ -43,6 +43,7 @@ protocols = imap pop3
 ssl = no
 disable_plaintext_auth = no
 auth_mechanisms = plain login
+auth_failure_delay = 0
 first_valid_uid = 1
 passdb {
   driver = passwd-file

@@ -423,13 +423,6 @@ public sealed partial class Pop3EmailReader : IEmailReader
     {
         // POP3 no registra lecturas: todos los mensajes se consideran
         // siempre leídos, de modo que ese criterio deja pasar a todos.
-        if (query.UnreadOnly)
-        {
-            // This returns before the other criteria are checked, so with UnreadOnly set the
-            // remaining filters are not applied.
-            return true;
-        }
-
         if (!string.IsNullOrWhiteSpace(query.From)
             && !ContainsAddress(summary.From, query.From))
         {
