@@ -25,7 +25,7 @@ wait_port() {
 }
 
 start() {
-    if ! command -v dovecot >/dev/null || [ ! -x /usr/lib/dovecot/pop3 ] || ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
+    if ! command -v dovecot >/dev/null || [ ! -x /usr/lib/dovecot/imap ] || [ ! -x /usr/lib/dovecot/pop3 ] || ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
         apt-get update -qq
         DEBIAN_FRONTEND=noninteractive apt-get install -y -qq dovecot-imapd dovecot-pop3d python3-aiosmtpd >/dev/null
     fi
