@@ -235,22 +235,20 @@ public sealed partial class GraphMailStandIn : IAsyncDisposable
     private static async Task<JsonObject> ReadAsync(HttpRequest request) =>
         (await JsonNode.ParseAsync(request.Body, new JsonNodeOptions { PropertyNameCaseInsensitive = true }).ConfigureAwait(false))!.AsObject();
 
-    /// <summary>Guarda un mensaje nuevo en la carpeta indicada, con sus adjuntos aparte.</summary>
-    private Item Store(List<Item> mailbox, JsonObject message, string folder)
+    /// <summary>Guarda un mensaje nuevo en la carpeta indicada, con sus adjuntos aparte. Como Send, se llama con el
+    /// cerrojo de WithMailbox ya tomado.</summary>
+    private static Item Store(List<Item> mailbox, JsonObject message, string folder)
     {
-        lock (_mailboxes)
+        var item = new Item((JsonObject)message.DeepClone(), folder, DateTimeOffset.UtcNow);
+        if (item.Message["attachments"] is JsonArray attachments)
         {
-            var item = new Item((JsonObject)message.DeepClone(), folder, DateTimeOffset.UtcNow);
-            if (item.Message["attachments"] is JsonArray attachments)
-            {
-                item.Message.Remove("attachments");
-                foreach (var attachment in attachments.ToList())
-                    item.Add((JsonObject)attachment!.DeepClone());
-            }
-            item.Message["internetMessageId"] ??= $"<{item.Id}@graph.calrirel.test>";
-            mailbox.Add(item);
-            return item;
+            item.Message.Remove("attachments");
+            foreach (var attachment in attachments.ToList())
+                item.Add((JsonObject)attachment!.DeepClone());
         }
+        item.Message["internetMessageId"] ??= $"<{item.Id}@graph.calrirel.test>";
+        mailbox.Add(item);
+        return item;
     }
 
     /// <summary>Envía: el mensaje pasa a Elementos enviados (o desaparece) y cada destinatario alojado recibe una copia sin leer.</summary>
@@ -265,17 +263,13 @@ public sealed partial class GraphMailStandIn : IAsyncDisposable
             {
                 var copy = Store(target, item.Message, "inbox");
                 copy.Message["isRead"] = false;
-                lock (_mailboxes)
-                    copy.Attachments.AddRange(item.Attachments.Select(a => (JsonObject)a.DeepClone()));
+                copy.Attachments.AddRange(item.Attachments.Select(a => (JsonObject)a.DeepClone()));
             }
         }
-        lock (_mailboxes)
-        {
-            item.Folder = "sentitems";
-            item.Message["isRead"] = true;
-            if (!saveToSentItems)
-                mailbox.Remove(item);
-        }
+        item.Folder = "sentitems";
+        item.Message["isRead"] = true;
+        if (!saveToSentItems)
+            mailbox.Remove(item);
     }
 
     private IResult WithMailbox(string user, Func<List<Item>, IResult> action)
