@@ -107,6 +107,7 @@ public class GmailTests : IAsyncLifetime
         Assert.Equal(withFile, Assert.Single(attachments.Items).Id);
         Assert.Equal([read, withFile], first.Items.Select(m => m.Id));
         Assert.Equal(plain, Assert.Single(second.Items).Id);
+        Assert.Equal("copia@calrirel.test", Assert.Single(second.Items[0].Cc).Address);
         Assert.False(second.HasMore);
         Assert.Equal(3, filtered.Items.Count);
         Assert.Empty(future.Items);

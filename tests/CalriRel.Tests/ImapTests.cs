@@ -41,6 +41,9 @@ public class ImapTests
         var oldestFirst = await _service.GetMessagesAsync(new EmailQuery { SubjectContains = tag, NewestFirst = false });
         var unread = await _service.GetMessagesAsync(new EmailQuery { SubjectContains = tag, UnreadOnly = true });
         var fromTwo = await _service.GetMessagesAsync(new EmailQuery { SubjectContains = tag, From = "emisor2@" });
+        var days = all.Select(m => new DateTimeOffset(m.Date.UtcDateTime.Date, TimeSpan.Zero)).ToList();
+        var sinceNextDay = await _service.GetMessagesAsync(new EmailQuery { SubjectContains = tag, Since = days.Max().AddDays(1) });
+        var sinceSameDay = await _service.GetMessagesAsync(new EmailQuery { SubjectContains = tag, Since = days.Min() });
 
         Assert.Equal([$"{tag} 3", $"{tag} 2"], first.Items.Select(m => m.Subject));
         Assert.True(first.HasMore);
@@ -49,6 +52,8 @@ public class ImapTests
         Assert.Equal($"{tag} 1", oldestFirst.Items[0].Subject);
         Assert.Equal([$"{tag} 2", $"{tag} 1"], unread.Items.Select(m => m.Subject));
         Assert.Equal($"{tag} 2", Assert.Single(fromTwo.Items).Subject);
+        Assert.Empty(sinceNextDay.Items);
+        Assert.Equal(3, sinceSameDay.Items.Count);
         Assert.True(all[0].Date > DateTimeOffset.Now.AddHours(-1));
     }
 

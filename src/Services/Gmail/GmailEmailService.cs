@@ -312,14 +312,16 @@ public sealed partial class GmailEmailService : IEmailService
         var headers = message.Payload?.Headers ?? [];
         var sender = ParseFirst(GetHeader(headers, "From"));
         var recipients = new List<EmailAddress>();
-        // Only the To header fills To, so Cc addresses do not appear in the summary.
         if (GetHeader(headers, "To") is { } to) AddAll(recipients, to);
+        var copies = new List<EmailAddress>();
+        if (GetHeader(headers, "Cc") is { } cc) AddAll(copies, cc);
         return new EmailSummary
         {
             Id = message.Id,
             Provider = EmailProvider.Gmail,
             From = sender ?? new EmailAddress(string.Empty),
             To = recipients,
+            Cc = copies,
             Subject = GetHeader(headers, "Subject") ?? string.Empty,
             Date = ParseDate(message, GetHeader(headers, "Date")),
             MessageId = GetHeader(headers, "Message-Id"),

@@ -354,7 +354,7 @@ public sealed partial class ImapEmailReader : IEmailReader
 
         // Las fechas de búsqueda de IMAP operan por día, no por instante.
         if (query.Since is { } since)
-            search = search.And(SearchQuery.DeliveredAfter(since.UtcDateTime.Date.AddDays(-1)));
+            search = search.And(SearchQuery.DeliveredAfter(since.UtcDateTime.Date));
 
         // Only the UTC date of Before is kept; its time of day has no effect on the search.
         if (query.Before is { } before)
