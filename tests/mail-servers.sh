@@ -42,7 +42,7 @@ listen = 127.0.0.1
 protocols = imap pop3
 ssl = no
 disable_plaintext_auth = no
-auth_mechanisms = plain login
+auth_mechanisms = plain login cram-md5
 auth_failure_delay = 0
 first_valid_uid = 1
 passdb {

@@ -114,6 +114,9 @@ public sealed partial class EmailClientCache : IDisposable
         }
 
         _disposed = true;
+        // MemoryCache.Dispose fires no eviction callbacks, so every entry is evicted first and
+        // OnEvicted releases its client.
+        _cache.Compact(1.0);
         _cache.Dispose();
     }
 

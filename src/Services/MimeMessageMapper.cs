@@ -59,7 +59,7 @@ namespace CalriRel.Services
                         Id = index.ToString(CultureInfo.InvariantCulture),
                         FileName = part.FileName ?? $"adjunto-{index}",
                         ContentType = part.ContentType.MimeType,
-                        ContentId = part.ContentDisposition?.IsAttachment == false ? part.ContentId : null,
+                        ContentId = part.ContentDisposition?.IsAttachment != true ? part.ContentId : null,
                         Size = part.Content?.Stream?.Length ?? 0
                     });
                 }

@@ -155,8 +155,14 @@ public sealed partial class GraphMailStandIn : IAsyncDisposable
         })));
         user.MapGet("/messages", (string user, HttpRequest request) => List(user, null, request.Query));
         user.MapGet("/mailFolders/{folder}/messages", (string user, string folder, HttpRequest request) => List(user, folder, request.Query));
-        user.MapGet("/messages/{id}", (string user, string id, HttpRequest request) =>
-            WithMessage(user, id, (_, item) => Results.Json(item.Summary(request.Query["$expand"].Count > 0))));
+        user.MapGet("/messages/{id}", (string user, string id, HttpRequest request) => WithMessage(user, id, (_, item) =>
+        {
+            var message = item.Summary(request.Query["$expand"].Count > 0);
+            // Como Graph, internetMessageHeaders solo llega si $select lo pide.
+            if (!request.Query["$select"].ToString().Contains("internetMessageHeaders", StringComparison.Ordinal))
+                message.Remove("internetMessageHeaders");
+            return Results.Json(message);
+        }));
         user.MapGet("/messages/{id}/attachments/{attachment}", (string user, string id, string attachment) => WithMessage(user, id, (_, item) =>
         {
             var found = item.Attachments.Find(a => (string?)a["id"] == attachment);

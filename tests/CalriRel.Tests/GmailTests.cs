@@ -5,6 +5,7 @@ using CalriRel.Services.Gmail;
 using CalriRel.StandIns;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Gmail.v1;
+using Google.Apis.Http;
 using Google.Apis.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -21,13 +22,14 @@ public class GmailTests : IAsyncLifetime
     public async Task DisposeAsync() => await _standIn.DisposeAsync();
 
     /// <summary>Como lo registra un llamador que trae su propio cliente de Gmail.</summary>
-    private IEmailService Service(Action<CalriRelOptions>? more = null, string token = Token)
+    private IEmailService Service(Action<CalriRelOptions>? more = null, string token = Token, HttpClientFactory? factory = null)
     {
         var services = new ServiceCollection();
         services.AddSingleton(new GmailService(new BaseClientService.Initializer
         {
             BaseUri = _standIn.BaseUri,
-            HttpClientInitializer = GoogleCredential.FromAccessToken(token)
+            HttpClientInitializer = GoogleCredential.FromAccessToken(token),
+            HttpClientFactory = factory
         }));
         services.AddCalriRelGmail(o =>
         {
@@ -102,6 +104,9 @@ public class GmailTests : IAsyncLifetime
             From = Mailbox, To = "copia@", BodyContains = "Gmail", Since = DateTimeOffset.UtcNow.AddDays(-1), Before = DateTimeOffset.UtcNow.AddDays(2)
         });
         var future = await service.GetMessagesAsync(new EmailQuery { Since = DateTimeOffset.UtcNow.AddDays(2) });
+        // Un 429 al leer los metadatos de un mensaje hace fallar la página, en vez de saltarse el mensaje.
+        var quota = Service(factory: new QuotaOnRead(plain));
+        var error = await Assert.ThrowsAsync<EmailTransportException>(() => quota.GetMessagesAsync(new EmailQuery { SubjectContains = tag }));
 
         Assert.Equal([withFile, plain], unread.Items.Select(m => m.Id));
         Assert.Equal(withFile, Assert.Single(attachments.Items).Id);
@@ -111,6 +116,7 @@ public class GmailTests : IAsyncLifetime
         Assert.False(second.HasMore);
         Assert.Equal(3, filtered.Items.Count);
         Assert.Empty(future.Items);
+        Assert.True(error.IsTransient);
     }
 
     [Fact]
@@ -187,5 +193,19 @@ public class GmailTests : IAsyncLifetime
 
         Assert.Equal([GmailService.Scope.MailGoogleCom], GmailServiceFactory.GetScopes(new GmailOptions { AllowPermanentDelete = true }));
         Assert.Equal([GmailService.Scope.GmailModify, GmailService.Scope.GmailSend], GmailServiceFactory.GetScopes(new GmailOptions()));
+    }
+
+    /// <summary>Responde 429, como Gmail al agotar la cuota, a las lecturas de un mensaje.</summary>
+    private sealed class QuotaOnRead(string messageId) : HttpClientFactory
+    {
+        protected override HttpMessageHandler CreateHandler(CreateHttpClientArgs args) => new Handler(messageId) { InnerHandler = base.CreateHandler(args) };
+
+        private sealed class Handler(string messageId) : DelegatingHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                request.RequestUri!.AbsolutePath.EndsWith("/messages/" + messageId, StringComparison.Ordinal)
+                    ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.TooManyRequests))
+                    : base.SendAsync(request, cancellationToken);
+        }
     }
 }

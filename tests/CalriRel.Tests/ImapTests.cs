@@ -25,6 +25,9 @@ public class ImapTests
         Assert.Equal("Trash", folders.Single(f => f.WellKnown == WellKnownFolder.Trash).Id);
         Assert.Equal("Trash", await _service.ResolveFolderAsync(WellKnownFolder.Trash));
         Assert.Equal("INBOX", await _service.ResolveFolderAsync(WellKnownFolder.Inbox));
+        // Sin cifrado, el servidor ofrece PLAIN y CRAM-MD5: la contraseña no debe viajar en claro.
+        var log = Path.Combine(Environment.GetEnvironmentVariable("CALRIREL_MAIL_DIR") ?? "/tmp/calrirel-mail", "dovecot.log");
+        Assert.Contains("Login: user=<calrirel>, method=CRAM-MD5", File.ReadAllText(log));
     }
 
     [Fact]

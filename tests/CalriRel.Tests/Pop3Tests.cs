@@ -1,6 +1,9 @@
 using CalriRel.Extensions;
 using CalriRel.Interfaces;
 using CalriRel.Models;
+using MailKit.Net.Smtp;
+using MailKit.Security;
+using MimeKit;
 
 namespace CalriRel.Tests;
 
@@ -40,6 +43,20 @@ public class Pop3Tests
         await _service.DeletePermanentlyAsync(id);
         Assert.Equal(tag + " uno", Assert.Single((await _service.GetMessagesAsync(new EmailQuery { SubjectContains = tag })).Items).Subject);
         await Assert.ThrowsAsync<EmailMessageNotFoundException>(() => _service.GetMessageAsync(id));
+
+        // Como lo escriben otros programas de correo: la imagen del HTML solo con Content-ID, sin Content-Disposition.
+        var image = new MimePart("image", "png") { ContentId = "logo@calrirel.test", Content = new MimeContent(new MemoryStream([1, 2, 3])), ContentTransferEncoding = ContentEncoding.Base64 };
+        var message = new MimeMessage([MailboxAddress.Parse(LocalMail.Sender)], [MailboxAddress.Parse("d@calrirel.test")], LocalMail.Tag("Ajeno"),
+            new MultipartRelated { new TextPart("html") { Text = "<img src=\"cid:logo@calrirel.test\">" }, image });
+        using (var smtp = new SmtpClient())
+        {
+            await smtp.ConnectAsync("127.0.0.1", LocalMail.SmtpPort, SecureSocketOptions.None);
+            await smtp.SendAsync(message);
+        }
+
+        var inline = await _service.GetMessageAsync(Assert.Single(await LocalMail.FindAsync(_service, message.Subject)).Id);
+        Assert.Equal("logo@calrirel.test", Assert.Single(inline.Attachments).ContentId);
+        Assert.False(inline.HasAttachments);
     }
 
     [Fact]

@@ -172,7 +172,7 @@ public sealed partial class GmailEmailService : IEmailService
             finally { limiter.Release(); }
         })).ConfigureAwait(false);
 
-        // Messages that could not be read come back as null and are dropped. A page can therefore
+        // Messages that no longer exist come back as null and are dropped. A page can therefore
         // hold fewer items than PageSize while still carrying the listing's NextPageToken.
         return new EmailPage<EmailSummary>(messages.Where(summary => summary is not null).Select(summary => summary!).ToList(), response.NextPageToken);
     }
@@ -294,7 +294,7 @@ public sealed partial class GmailEmailService : IEmailService
     }
 
     /// <summary>Convierte una referencia del listado en un resumen a partir de sus metadatos (remitente,
-    /// asunto, etiquetas). Si el mensaje ya no existe o no se puede leer se omite en el resultado.</summary>
+    /// asunto, etiquetas). Si el mensaje ya no existe se omite en el resultado.</summary>
     private async Task<EmailSummary?> GetSummaryAsync(string messageId, CancellationToken ct)
     {
         Message message;
@@ -304,7 +304,7 @@ public sealed partial class GmailEmailService : IEmailService
             request.MetadataHeaders = SummaryHeaders;
             message = await ExecuteAsync("get", () => request.ExecuteAsync(ct)).ConfigureAwait(false);
         }
-        catch (CalriRelException)
+        catch (EmailMessageNotFoundException)
         {
             return null;
         }

@@ -357,6 +357,8 @@ public sealed partial class Microsoft365EmailService : IEmailService
             "get",
             () => _graph.Users[UserId].Messages[messageId].GetAsync(configuration =>
             {
+                // Graph returns internetMessageHeaders only when $select names it.
+                configuration.QueryParameters.Select = [.. SummarySelect, "bccRecipients", "replyTo", "body", "internetMessageHeaders"];
                 // Only attachment metadata is expanded, so the content is never loaded here.
                 // DownloadAttachmentAsync must be called with the attachment id to get the bytes.
                 configuration.QueryParameters.Expand = ["attachments($select=id,name,contentType,size,isInline)"];

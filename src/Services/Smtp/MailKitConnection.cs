@@ -33,10 +33,11 @@ internal static class MailKitConnection
         // so it is removed from the advertised mechanisms to avoid attempting it.
         client.AuthenticationMechanisms.Remove("XOAUTH2");
 
-        if (client.AuthenticationMechanisms.Contains("PLAIN") || client.AuthenticationMechanisms.Contains("LOGIN"))
+        if (client.IsSecure && (client.AuthenticationMechanisms.Contains("PLAIN") || client.AuthenticationMechanisms.Contains("LOGIN")))
         {
-            // Both mechanisms send the credentials in cleartext, so removing the
-            // challenge-response ones costs nothing and keeps the negotiated flow simple.
+            // Both mechanisms send the credentials in cleartext, which the encrypted channel
+            // protects, so removing the challenge-response ones keeps the negotiated flow simple.
+            // Without encryption they stay, so the password does not cross the network in clear.
             client.AuthenticationMechanisms.Remove("CRAM-MD5");
             client.AuthenticationMechanisms.Remove("DIGEST-MD5");
         }

@@ -73,7 +73,7 @@ internal static class MailKitErrorMapper
     private static HttpStatusCode? ToHttpStatusCode(SmtpStatusCode statusCode)
     {
         var value = (int)statusCode;
-        return Enum.IsDefined(statusCode) ? (HttpStatusCode)value : null;
+        return Enum.IsDefined((HttpStatusCode)value) ? (HttpStatusCode)value : null;
     }
 
     private static bool IsTransientSmtpStatus(SmtpStatusCode statusCode)
