@@ -6,9 +6,8 @@ using Microsoft.Graph;
 namespace CalriRel.Services.Microsoft365;
 
 /// <summary>
-/// Construye el <see cref="GraphServiceClient"/> que usan
-/// <see cref="GraphEmailSender"/>, <c>GraphMailboxReader</c> y
-/// <c>GraphEmailDownloader</c>.
+/// Construye el <see cref="GraphServiceClient"/> que usa
+/// <see cref="Microsoft365EmailService"/>.
 /// </summary>
 public static class GraphClientFactory
 {

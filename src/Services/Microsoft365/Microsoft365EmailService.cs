@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net;
-using System.Runtime.CompilerServices;
 using CalriRel.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -68,7 +67,7 @@ public sealed partial class Microsoft365EmailService : IEmailService
     public EmailCapabilities Capabilities => EmailCapabilities.All;
 
     /// <summary>Buzón sobre el que se resuelven rutas y mensajes.</summary>
-    private string UserId => _options.Microsoft365.UserId!;
+    private string UserId => _options.Microsoft365.UserId;
 
     #region IEmailSender
 
@@ -100,8 +99,7 @@ public sealed partial class Microsoft365EmailService : IEmailService
         // The small attachments are embedded here while the large ones are skipped, using the same
         // threshold as the filter below. The two checks must stay in step, or an attachment is
         // either sent twice or lost.
-        ConfiguredTaskAwaitable<Message> nextMessageSent = ToGraphMessageAsync(message, mime, ct).ConfigureAwait(false);
-        Message graphMessage = await nextMessageSent;
+        Message graphMessage = await ToGraphMessageAsync(message, mime, ct).ConfigureAwait(false);
 
         // GetSize is evaluated again on each pass. For a file-backed attachment the file is
         // checked on disk, so the two size checks rely on the file not changing between them.
@@ -111,20 +109,20 @@ public sealed partial class Microsoft365EmailService : IEmailService
 
         LogSendStarted(_logger, message.AllRecipients().Count(), largeAttachments.Count);
 
-        string? draftId;
+        string? providerMessageId;
 
         if (largeAttachments.Count > 0)
         {
             // Only this path returns an identifier. The draft is created with the immutable-id
             // preference, so the returned id stays valid after sending moves the message to
             // another folder.
-            draftId = await SendWithLargeAttachmentsAsync(graphMessage, largeAttachments, ct).ConfigureAwait(false);
+            providerMessageId = await SendWithLargeAttachmentsAsync(graphMessage, largeAttachments, ct).ConfigureAwait(false);
         }
         else
         {
             // sendMail returns no message id, so a direct send reports only the MIME Message-ID
             // and leaves ProviderMessageId null.
-            draftId = await SendDirectAsync(graphMessage, ct).ConfigureAwait(false);
+            providerMessageId = await SendDirectAsync(graphMessage, ct).ConfigureAwait(false);
         }
 
         LogSendSucceeded(_logger, mime.MessageId);
@@ -134,7 +132,7 @@ public sealed partial class Microsoft365EmailService : IEmailService
             Status = EmailSendStatus.Accepted,
 
             MessageId = mime.MessageId,
-            ProviderMessageId = draftId,
+            ProviderMessageId = providerMessageId,
             Provider = EmailProvider.Microsoft365
         };
     }
@@ -260,31 +258,26 @@ public sealed partial class Microsoft365EmailService : IEmailService
     #region IEmailReader
 
     /// <inheritdoc />
-    public Task<IReadOnlyList<EmailFolder>> GetFoldersAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<EmailFolder>> GetFoldersAsync(CancellationToken ct = default)
     {
-        async Task<IReadOnlyList<EmailFolder>> Execute()
-        {
-            MailFolderCollectionResponse? result = await ExecuteAsync(
-                "folders",
-                () => _graph.Users[UserId].MailFolders.GetAsync(configuration =>
-                {
-                    // Only the first 100 top-level folders are requested and no further pages are
-                    // followed, so folders beyond that count or nested folders are not listed.
-                    configuration.QueryParameters.Top = 100;
-                }, ct)).ConfigureAwait(false);
-
-            return result?.Value?.Select(folder => new EmailFolder
+        MailFolderCollectionResponse? result = await ExecuteAsync(
+            "folders",
+            () => _graph.Users[UserId].MailFolders.GetAsync(configuration =>
             {
-                Id = folder.Id ?? string.Empty,
-                Name = folder.DisplayName ?? string.Empty,
-                Path = folder.DisplayName,
-                TotalCount = folder.TotalItemCount ?? -1,
-                UnreadCount = folder.UnreadItemCount ?? -1,
-                WellKnown = ToWellKnown(folder.DisplayName)
-            }).ToList() ?? [];
-        }
+                // Only the first 100 top-level folders are requested and no further pages are
+                // followed, so folders beyond that count or nested folders are not listed.
+                configuration.QueryParameters.Top = 100;
+            }, ct)).ConfigureAwait(false);
 
-        return Execute();
+        return result?.Value?.Select(folder => new EmailFolder
+        {
+            Id = folder.Id ?? string.Empty,
+            Name = folder.DisplayName ?? string.Empty,
+            Path = folder.DisplayName,
+            TotalCount = folder.TotalItemCount ?? -1,
+            UnreadCount = folder.UnreadItemCount ?? -1,
+            WellKnown = ToWellKnown(folder.DisplayName)
+        }).ToList() ?? [];
     }
 
     /// <inheritdoc />
@@ -534,7 +527,7 @@ public sealed partial class Microsoft365EmailService : IEmailService
 
             // A 404 becomes null only where the caller opted in, such as reads that answer "not
             // found" with null. For writes, a 404 is still raised as an error.
-            if (allowNotFound && error.ResponseStatusCode == 404)
+            if (allowNotFound && error.ResponseStatusCode == (int)HttpStatusCode.NotFound)
             {
                 return null;
             }
@@ -671,12 +664,12 @@ public sealed partial class Microsoft365EmailService : IEmailService
 
         if (!string.IsNullOrWhiteSpace(query.From))
         {
-            clauses.Add($"contains(from/emailAddress/address, '{Escape(query.From!)}')");
+            clauses.Add($"contains(from/emailAddress/address, '{Escape(query.From)}')");
         }
 
         if (!string.IsNullOrWhiteSpace(query.SubjectContains))
         {
-            clauses.Add($"contains(subject, '{Escape(query.SubjectContains!)}')");
+            clauses.Add($"contains(subject, '{Escape(query.SubjectContains)}')");
         }
 
         return clauses.Count == 0 ? null : string.Join(" and ", clauses);
