@@ -73,7 +73,7 @@ namespace CalriRel.Services
             string detail = errors.Count == 1
                 ? errors[0]
                 : "La configuración de correo no es válida:" + Environment.NewLine
-                  + string.Join(Environment.NewLine, System.Linq.Enumerable.Select(errors, error => "  - " + error));
+                  + string.Join(Environment.NewLine, errors.Select(error => "  - " + error));
 
             throw new EmailConfigurationException(detail, options.Provider, null);
         }
@@ -107,7 +107,7 @@ namespace CalriRel.Services
 
             // Null or whitespace means redirection is off and is not an error.
             if (!string.IsNullOrWhiteSpace(options.RedirectAllTo)
-                && !EmailUtils.IsValidAddress(options.RedirectAllTo!))
+                && !EmailUtils.IsValidAddress(options.RedirectAllTo))
             {
                 errors.Add($"RedirectAllTo '{options.RedirectAllTo}' no es una dirección de correo válida.");
             }

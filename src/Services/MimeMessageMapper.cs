@@ -52,7 +52,7 @@ namespace CalriRel.Services
             // on the same order to find it again.
             foreach ((MimeEntity entity, int index) in mime.BodyParts.Select((entity, index) => (entity, index)))
             {
-                if (entity is MimePart { } part && IsAttachment(part))
+                if (entity is MimePart part && IsAttachment(part))
                 {
                     detail.Attachments.Add(new EmailAttachment
                     {

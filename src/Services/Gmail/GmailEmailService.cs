@@ -17,7 +17,7 @@ namespace CalriRel.Services.Gmail;
 /// <remarks>
 /// <para><b>Autenticación:</b> la instancia de <see cref="GmailService"/> se construye en el contenedor
 /// con una <c>GoogleCredential</c> de cuenta de servicio. Para actuar sobre cuentas Workspace hace
-/// falta <i>delegación en todo el dominio</i> y suplantar (<c>SubjectEmail</c>) al buzón que se quiere
+/// falta <i>delegación en todo el dominio</i> y suplantar (<c>CreateWithUser</c>) al buzón que se quiere
 /// leer o desde el que se envía.</para>
 /// <para><b>Superficie del portal:</b> los nombres públicos (enviar, mover, marcar como leído y leer
 /// cabeceras, cuerpo y adjuntos) no dependen del proveedor. Este servicio los traduce internamente a
@@ -383,14 +383,13 @@ public sealed partial class GmailEmailService : IEmailService
                     + "servicio pueda suplantar a ese buzón.",
                     EmailProvider.Gmail, operation, exception);
             default:
-                var transport = new EmailTransportException(
+                return new EmailTransportException(
                     $"Gmail devolvió un error en '{operation}': {exception.Error?.Message ?? exception.Message}",
                     EmailProvider.Gmail, operation, reason, exception.HttpStatusCode, exception)
                 {
                     IsTransient = exception.HttpStatusCode is System.Net.HttpStatusCode.TooManyRequests
                         or System.Net.HttpStatusCode.InternalServerError or System.Net.HttpStatusCode.ServiceUnavailable
                 };
-                return transport;
         }
     }
 

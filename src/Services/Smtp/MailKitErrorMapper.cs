@@ -72,8 +72,8 @@ internal static class MailKitErrorMapper
 
     private static HttpStatusCode? ToHttpStatusCode(SmtpStatusCode statusCode)
     {
-        var value = (int)statusCode;
-        return Enum.IsDefined((HttpStatusCode)value) ? (HttpStatusCode)value : null;
+        var status = (HttpStatusCode)statusCode;
+        return Enum.IsDefined(status) ? status : null;
     }
 
     private static bool IsTransientSmtpStatus(SmtpStatusCode statusCode)

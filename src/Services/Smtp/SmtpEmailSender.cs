@@ -11,7 +11,7 @@ namespace CalriRel.Services.Smtp;
 /// Envía correo a través de un servidor SMTP usando MailKit. Un cliente para la
 /// conexión: <see cref="ISmtpClient"/> no admite llamadas simultáneas.
 /// </summary>
-public sealed partial class SmtpEmailSender : IEmailSender, IEmailEndpoint
+public sealed partial class SmtpEmailSender : IEmailSender
 {
     private readonly ISmtpClientFactory _clientFactory;
     private readonly CalriRelOptions _options;
